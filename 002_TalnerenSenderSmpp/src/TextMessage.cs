@@ -1,0 +1,79 @@
+using System;
+using JamaaTech.Smpp.Net.Client;
+using JamaaTech.Smpp.Net.Lib;
+using JamaaTech.Smpp.Net.Lib.Protocol;
+using Talneren.Sender.Core;
+
+namespace Talneren.Sender.Smpp
+{
+    public abstract class TextMessage: IMessage
+    {
+
+        /// <summary>
+        /// The initializers run before the base constructor body, so these values reach the wrapper
+        /// built by the parameterless constructor.
+        /// </summary>
+        public TypeOfNumber Ton { get; set; } = TypeOfNumber.International;
+
+        public NumberingPlanIndicator Npi { get; set; } = NumberingPlanIndicator.Isdn;
+
+        internal TextMessageWrapper SmppMesssage;
+
+        protected TextMessage()
+        {
+
+            // Each message gets a new GUID as its user reference, which is later used to match
+            // delivery receipts.
+            SmppMesssage = new TextMessageWrapper(this, Ton, Npi)
+            {
+                RegisterDeliveryNotification = true,
+                UserMessageReference = Guid.NewGuid().ToString()
+            };
+        }
+
+        protected TextMessage(TypeOfNumber ton, NumberingPlanIndicator npi)
+        {
+            SmppMesssage = new TextMessageWrapper(this, ton, npi)
+            {
+                RegisterDeliveryNotification = true,
+                UserMessageReference = Guid.NewGuid().ToString()
+            };
+        }
+
+        public string DestinationAddress
+        {
+            get { return SmppMesssage.DestinationAddress; }
+            set { SmppMesssage.DestinationAddress = value; }
+        }
+
+        public string SourceAddress
+        {
+            get { return SmppMesssage.SourceAddress; }
+            set { SmppMesssage.SourceAddress = value; }
+        }
+
+
+
+        public string Text
+        {
+            get { return SmppMesssage.Text; }
+            set { SmppMesssage.Text = value; }
+        }
+
+
+        public bool RegisterDeliveryNotification
+        {
+            get { return SmppMesssage.RegisterDeliveryNotification; }
+            set { SmppMesssage.RegisterDeliveryNotification = value; }
+        }
+        
+        /// <summary>
+        /// Stays empty until a delivery or read receipt sets it.
+        /// </summary>
+        public string ProviderMessageId { get; set; }
+
+        public DateTime ReadDate { get; set; }
+
+        public ISession Session { get; set; }
+    }
+}

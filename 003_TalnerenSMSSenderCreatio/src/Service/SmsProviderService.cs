@@ -1,0 +1,13 @@
+namespace Talneren.SMSSender.Creatio.Service
+{
+    /// <summary>
+    /// Has no members; creating it does nothing.
+    /// </summary>
+    public class SmsProviderService
+    {
+        public SmsProviderService()
+        {
+
+        }
+    }
+}
