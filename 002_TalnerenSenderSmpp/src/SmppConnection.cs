@@ -114,9 +114,9 @@ namespace Talneren.Sender.Smpp
             _consumerTask = Task.Factory.StartNew(()  =>
             {
                 _stopwatch.Start();
-                // The loop ends when the link leaves Ready, leaving queued messages in place until
+                // The loop ends when the link leaves Connected, leaving queued messages in place until
                 // a later Connected event starts a new consumer.
-                while (State == ConnectionState.Ready && !_sendQueue.IsCompleted)
+                while (State == ConnectionState.Connected && !_sendQueue.IsCompleted)
                 {
                     IMessage message;
                     // A timeout of -1 waits without limit; it returns false once the queue is
@@ -250,16 +250,16 @@ namespace Talneren.Sender.Smpp
             switch (e.CurrentState)
             {
                     case SmppConnectionState.Closed:
-                        HandleStateChange(ConnectionState.Disconected);
+                        HandleStateChange(ConnectionState.Closed);
                         // Delay grows by 2000 ms on each failed attempt: 3000, 5000, 7000 and so
                         // on.
                         e.ReconnectInteval =  GetReconnectInterval();
                         break;
                     case SmppConnectionState.Connected:
-                        // The consumer starts before Ready is reported, so messages queued while
+                        // The consumer starts before Connected is reported, so messages queued while
                         // the link was down are sent again.
                         CreateConsumer();
-                        HandleStateChange(ConnectionState.Ready);
+                        HandleStateChange(ConnectionState.Connected);
                         // Set to -1 so that the next Closed event increments it to 0 and uses the
                         // base delay of 3000 ms.
                         _reconnectIteration = -1;
@@ -285,9 +285,9 @@ namespace Talneren.Sender.Smpp
                 switch (_smppClient.ConnectionState)
                 {
                     case SmppConnectionState.Connected:
-                        return ConnectionState.Ready;
+                        return ConnectionState.Connected;
                     case SmppConnectionState.Closed:
-                        return ConnectionState.Disconected;
+                        return ConnectionState.Closed;
                     default:
                         return ConnectionState.Connecting;
                 }
@@ -334,7 +334,7 @@ namespace Talneren.Sender.Smpp
             if(message==null) throw new ArgumentNullException(nameof(message));
             // Only accepts messages while connected; otherwise the caller gets a
             // ConnectionException and the message is not queued.
-            if (State == ConnectionState.Ready)
+            if (State == ConnectionState.Connected)
             {
                 if (message.Session == null)
                 {
@@ -383,9 +383,9 @@ namespace Talneren.Sender.Smpp
 
             // Handlers are told about the disconnect here, because the client's own state event
             // was unsubscribed above.
-            if (State != ConnectionState.Disconected)
+            if (State != ConnectionState.Closed)
             {
-                HandleStateChange(ConnectionState.Disconected);
+                HandleStateChange(ConnectionState.Closed);
             }
             
             _smppClient.Dispose();

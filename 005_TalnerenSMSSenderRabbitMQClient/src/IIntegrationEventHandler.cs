@@ -1,0 +1,7 @@
+namespace Talneren.SMSSender.RabbitMQ.Client
+{
+    public interface IIntegrationEventHandler<T>
+    {
+        void Handle(T @event);
+    }
+}
