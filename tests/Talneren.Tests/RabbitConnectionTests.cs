@@ -1,21 +1,26 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 using RabbitMQ.Client;
+using RabbitMQ.Client.Exceptions;
 using Talneren.SMSSender.Creatio;
 using Talneren.SMSSender.Creatio.EventHandlers;
 using Talneren.SMSSender.IntegrationEvents.Common.Events;
 using Talneren.SMSSender.IntegrationEvents.Sms;
 using Talneren.SMSSender.RabbitMQ.Client;
 using Xunit;
+using Xunit.Abstractions;
+using Xunit.Sdk;
 
 namespace Talneren.Tests
 {
     /// <summary>
-    /// Joins the shared RabbitConnection once, as the CRM does, and disposes it after the tests.
+    /// Joins the shared RabbitConnection once, as the CRM does.
     /// </summary>
     public class RabbitConnectionFixture : ISmsStatusUpdatedEventHandler, IIntegrationEventHandler<SmsStatusUpdatedEvent>,
-        ISmppConnectionStatusEventHandler, IIntegrationEventHandler<SmppConnectionStatusEvent>, IDisposable
+        ISmppConnectionStatusEventHandler, IIntegrationEventHandler<SmppConnectionStatusEvent>
     {
         public readonly RabbitOptions Options = new RabbitOptions
         {
@@ -45,16 +50,6 @@ namespace Talneren.Tests
             Received.Add(@event);
         }
 
-        /// <summary>
-        /// The dispose job: RabbitConnection's Dispose closes the buses, so publishing fails.
-        /// </summary>
-        public void Dispose()
-        {
-            var bus = RabbitConnection.GetInstance().Buses.GetEventBus("Sms");
-            RabbitConnection.GetInstance().Dispose();
-            Assert.ThrowsAny<Exception>(() => bus.Publish("SmsStatusUpdatedEvent", new SmsStatusUpdatedEvent()));
-        }
-
         public IntegrationEvent WaitFor(Guid id)
         {
             IntegrationEvent received;
@@ -66,6 +61,21 @@ namespace Talneren.Tests
         }
     }
 
+    /// <summary>
+    /// Runs a class's tests in the order they are written.
+    /// </summary>
+    public class DeclarationOrder : ITestCaseOrderer
+    {
+        public IEnumerable<TTestCase> OrderTestCases<TTestCase>(IEnumerable<TTestCase> testCases) where TTestCase : ITestCase
+        {
+            return testCases.OrderBy(c => c.TestMethod.Method.ToRuntimeMethod().MetadataToken);
+        }
+    }
+
+    /// <summary>
+    /// The dispose test comes last, since all tests share the one RabbitConnection.
+    /// </summary>
+    [TestCaseOrderer("Talneren.Tests.DeclarationOrder", "Talneren.Tests")]
     public class RabbitConnectionTests : IClassFixture<RabbitConnectionFixture>
     {
         private readonly RabbitConnectionFixture _fixture;
@@ -127,6 +137,16 @@ namespace Talneren.Tests
                 SmppConnectionTests.WaitFor(() => (result = channel.BasicGet(queue, true)) != null);
                 Assert.Contains(sent.Id.ToString(), Encoding.UTF8.GetString(result.Body.ToArray()));
             }
+        }
+
+        [Fact]
+        public void Dispose_ClosesTheBuses()
+        {
+            var bus = RabbitConnection.GetInstance().Buses.GetEventBus("Sms");
+
+            RabbitConnection.GetInstance().Dispose();
+
+            Assert.Throws<AlreadyClosedException>(() => bus.Publish("SmsStatusUpdatedEvent", new SmsStatusUpdatedEvent()));
         }
 
         private static void Publish(string eventName, IntegrationEvent @event)
