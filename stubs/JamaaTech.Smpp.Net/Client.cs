@@ -194,12 +194,13 @@ namespace JamaaTech.Smpp.Net.Client
                         _stream = tcpClient.GetStream();
                     }
                     SetState(SmppConnectionState.Binding);
-                    var p = Properties;
+                    var properties = Properties;
                     Write(new Pdu
                     {
                         CommandId = Pdu.BindTransceiver,
                         Sequence = (uint) Interlocked.Increment(ref _sequence),
-                        Body = Pdu.Fields(p.SystemID ?? "", p.Password ?? "", p.SystemType ?? "", (byte) p.InterfaceVersion, (byte) p.AddressTon, (byte) p.AddressNpi, "")
+                        Body = Pdu.Fields(properties.SystemID ?? "", properties.Password ?? "", properties.SystemType ?? "",
+                            (byte) properties.InterfaceVersion, (byte) properties.AddressTon, (byte) properties.AddressNpi, "")
                     });
                     var response = Pdu.Read(_stream);
                     if (response.Status != 0) throw new IOException(string.Format("bind refused with command_status 0x{0:X8}", response.Status));
