@@ -121,20 +121,23 @@ namespace Smsc
             }
             var id = Interlocked.Increment(ref _lastMessageId).ToString();
             var source = submitSm.SourceAddress;
+            var text = submitSm.Text;
             _output.WriteLine("{0} {1}/{2}/{3} -> {4}: {5}", id, (byte) source.Ton, (byte) source.Npi, source.Address,
-                submitSm.DestinationAddress.Address, submitSm.Text);
+                submitSm.DestinationAddress.Address, text);
             pdu.Reply(0, Pdu.Fields(id)).WriteTo(stream);
             if ((submitSm.RegisteredDelivery & 1) == 0) return;
 
             var submitDate = DateTime.Now.ToString("yyMMddHHmm");
-            var text = submitSm.Text.Length > 20 ? submitSm.Text.Substring(0, 20) : submitSm.Text;
+            var excerpt = text.Length > 20 ? text.Substring(0, 20) : text;
             // An SMSC delivery receipt, then a user acknowledgement for the recipient reading it.
-            Receipt(stream, submitSm, 0x04, string.Format("id:{0} sub:001 dlvrd:001 submit date:{1} done date:{2} stat:DELIVRD err:000 text:{3}", id, submitDate, DateTime.Now.ToString("yyMMddHHmm"), text));
-            Receipt(stream, submitSm, 0x10, string.Format("id:{0} sub:001 dlvrd:001 submit date:{1} done date:{2} stat:READ err:000 text:{3}", id, submitDate, DateTime.Now.ToString("yyMMddHHmm"), text));
+            Receipt(stream, submitSm, 0x04, "DELIVRD", id, submitDate, excerpt);
+            Receipt(stream, submitSm, 0x10, "READ", id, submitDate, excerpt);
         }
 
-        private void Receipt(Stream stream, SubmitSm submitSm, byte esmClass, string text)
+        private void Receipt(Stream stream, SubmitSm submitSm, byte esmClass, string status, string id, string submitDate, string excerpt)
         {
+            var text = string.Format("id:{0} sub:001 dlvrd:001 submit date:{1} done date:{2} stat:{3} err:000 text:{4}",
+                id, submitDate, DateTime.Now.ToString("yyMMddHHmm"), status, excerpt);
             var deliverSm = new SubmitSm { EsmClass = esmClass, DataCoding = submitSm.DataCoding, Text = text };
             deliverSm.SourceAddress.Address = submitSm.DestinationAddress.Address;
             deliverSm.DestinationAddress.Address = submitSm.SourceAddress.Address;
