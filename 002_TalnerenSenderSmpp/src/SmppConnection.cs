@@ -26,7 +26,7 @@ namespace Talneren.Sender.Smpp
 
         /// <summary>
         /// Each sent message is stored under two keys, its user reference and the receipted id, so
-        /// a delivery receipt can find it by either.
+        /// a delivery receipt can find it by either; both are removed when it arrives.
         /// </summary>
         private readonly ConcurrentDictionary<string, TextMessage> _sendedMessages=new ConcurrentDictionary<string, TextMessage>(2,64); 
 
@@ -150,9 +150,13 @@ namespace Talneren.Sender.Smpp
             var message = (TextMessageWrapper) messageEventArgs.ShortMessage;
             
             // The second key only finds the message if the gateway reports its id under
-            // ReceiptedMessageId when the send is confirmed.
-            _sendedMessages[message.UserMessageReference] = message.Message;
-            _sendedMessages[message.ReceiptedMessageId] = message.Message;
+            // ReceiptedMessageId when the send is confirmed. A message that asks for no receipt is
+            // not stored, as nothing would remove it.
+            if (message.RegisterDeliveryNotification)
+            {
+                _sendedMessages[message.UserMessageReference] = message.Message;
+                _sendedMessages[message.ReceiptedMessageId] = message.Message;
+            }
 
             _successSentHandler?.Handle(this, message.Message);
         }
@@ -160,17 +164,18 @@ namespace Talneren.Sender.Smpp
 
         private void SmppClientOnMessageDelivered(object sender, MessageEventArgs e)
         {
-            if (_deliveryHandler == null || e.ShortMessage == null) return;
+            if (e.ShortMessage == null) return;
             if (!string.IsNullOrEmpty(e.ShortMessage.UserMessageReference))
             {
                 TextMessage message;
 
                 // TryRemove means each message is reported as delivered at most once; a repeat
-                // receipt is ignored.
+                // receipt is ignored. The message's other key is removed with it.
                 if (_sendedMessages.TryRemove(e.ShortMessage.UserMessageReference, out message))
                 {
+                    _sendedMessages.TryRemove(message.SmppMesssage.ReceiptedMessageId, out _);
                     message.ProviderMessageId = e.ShortMessage.UserMessageReference;
-                    _deliveryHandler.Handle(this, message);
+                    _deliveryHandler?.Handle(this, message);
                 }
             }
             else
@@ -183,9 +188,10 @@ namespace Talneren.Sender.Smpp
 
                 TextMessage message;
                 if (!_sendedMessages.TryRemove(id, out message)) return;
+                _sendedMessages.TryRemove(message.SmppMesssage.UserMessageReference, out _);
 
                 message.ProviderMessageId = id;
-                _deliveryHandler.Handle(this, message);
+                _deliveryHandler?.Handle(this, message);
             }
         }
 

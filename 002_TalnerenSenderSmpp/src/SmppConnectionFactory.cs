@@ -7,20 +7,23 @@ namespace Talneren.Sender.Smpp
     public static class SmppConnectionFactory
     {
         /// <summary>
-        /// One shared list for the process. Lookups and changes take no lock.
+        /// One shared list for the process. Lookups and changes hold its lock.
         /// </summary>
         static readonly List<SmppConnection> Connections=new List<SmppConnection>(); 
         public static IProviderConnection GetConnection(SmppConnectionProperties props)
         {
-            // A pool entry matches on host, port and system id only, so a second caller with
-            // another password, speed or encoding gets the first connection as it was created.
-            var connection = Connections.FirstOrDefault(c => c.ConnectionProperties.Host == props.Host && c.ConnectionProperties.Port == props.Port && c.ConnectionProperties.SystemId == props.SystemId);
-            if (connection != null) return connection;
+            lock (Connections)
+            {
+                // A pool entry matches on host, port and system id only, so a second caller with
+                // another password, speed or encoding gets the first connection as it was created.
+                var connection = Connections.FirstOrDefault(c => c.ConnectionProperties.Host == props.Host && c.ConnectionProperties.Port == props.Port && c.ConnectionProperties.SystemId == props.SystemId);
+                if (connection != null) return connection;
 
-            var smppConnection = new SmppConnection(props);
-            Connections.Add(smppConnection);
+                var smppConnection = new SmppConnection(props);
+                Connections.Add(smppConnection);
 
-            return smppConnection;
+                return smppConnection;
+            }
         }
 
         /// <summary>
@@ -29,10 +32,13 @@ namespace Talneren.Sender.Smpp
         /// </summary>
         public static void RemoveConnection(SmppConnectionProperties props)
         {
-            var connection = Connections.FirstOrDefault(c => c.ConnectionProperties.Host == props.Host && c.ConnectionProperties.Port == props.Port && c.ConnectionProperties.SystemId == props.SystemId);
-            if (connection == null) return;
-            connection.Dispose();
-            Connections.Remove(connection);
+            lock (Connections)
+            {
+                var connection = Connections.FirstOrDefault(c => c.ConnectionProperties.Host == props.Host && c.ConnectionProperties.Port == props.Port && c.ConnectionProperties.SystemId == props.SystemId);
+                if (connection == null) return;
+                connection.Dispose();
+                Connections.Remove(connection);
+            }
         }
     }
 }

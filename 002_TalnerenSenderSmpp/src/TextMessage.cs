@@ -10,8 +10,7 @@ namespace Talneren.Sender.Smpp
     {
 
         /// <summary>
-        /// The initializers run before the base constructor body, so these values reach the wrapper
-        /// built by the parameterless constructor.
+        /// Read when the message is submitted, so a value set after construction is sent.
         /// </summary>
         public TypeOfNumber Ton { get; set; } = TypeOfNumber.International;
 
@@ -24,7 +23,7 @@ namespace Talneren.Sender.Smpp
 
             // Each message gets a new GUID as its user reference, which is later used to match
             // delivery receipts.
-            SmppMesssage = new TextMessageWrapper(this, Ton, Npi)
+            SmppMesssage = new TextMessageWrapper(this)
             {
                 RegisterDeliveryNotification = true,
                 UserMessageReference = Guid.NewGuid().ToString()
@@ -33,7 +32,9 @@ namespace Talneren.Sender.Smpp
 
         protected TextMessage(TypeOfNumber ton, NumberingPlanIndicator npi)
         {
-            SmppMesssage = new TextMessageWrapper(this, ton, npi)
+            Ton = ton;
+            Npi = npi;
+            SmppMesssage = new TextMessageWrapper(this)
             {
                 RegisterDeliveryNotification = true,
                 UserMessageReference = Guid.NewGuid().ToString()

@@ -12,13 +12,8 @@ namespace Talneren.Sender.Smpp
     {
         public TextMessage Message { get; set; }
 
-        readonly TypeOfNumber _ton;
-        readonly NumberingPlanIndicator _npi;
-
-        public TextMessageWrapper(TextMessage obj,TypeOfNumber ton, NumberingPlanIndicator npi)
+        public TextMessageWrapper(TextMessage obj)
         {
-            _ton = ton;
-            _npi = npi;
             Message = obj;
         }
 
@@ -29,8 +24,8 @@ namespace Talneren.Sender.Smpp
         protected override SubmitSm CreateSubmitSm(SmppEncodingService smppEncodingService)
         {
             var result= base.CreateSubmitSm(smppEncodingService);
-            result.SourceAddress.Ton = (global::JamaaTech.Smpp.Net.Lib.TypeOfNumber) _ton;
-            result.SourceAddress.Npi = (global::JamaaTech.Smpp.Net.Lib.NumberingPlanIndicator) _npi;
+            result.SourceAddress.Ton = (global::JamaaTech.Smpp.Net.Lib.TypeOfNumber) Message.Ton;
+            result.SourceAddress.Npi = (global::JamaaTech.Smpp.Net.Lib.NumberingPlanIndicator) Message.Npi;
 
             return result;
         }

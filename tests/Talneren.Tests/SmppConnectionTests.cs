@@ -1,8 +1,10 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Smsc;
@@ -53,6 +55,8 @@ namespace Talneren.Tests
             _props.Npi = NumberingPlanIndicator.Unknown;
             var connection = Open();
             var messages = Enumerable.Range(1, 5).Select(i => Message("+4915100000" + i)).ToList();
+            messages[4].Ton = TypeOfNumber.National;
+            messages[4].Npi = NumberingPlanIndicator.Unknown;
             var stopwatch = Stopwatch.StartNew();
 
             messages.ForEach(connection.SendMessage);
@@ -60,19 +64,27 @@ namespace Talneren.Tests
             WaitFor(() => _recorder.Sent.Count == 5);
             Assert.True(stopwatch.ElapsedMilliseconds >= 750, "5 messages at 5 a second take at least 4 gaps of 200 ms");
             Assert.Equal(messages, _recorder.Sent);
-            Assert.Equal(5, Regex.Matches(Printed(), @" 1/1/Talneren -> \+4915100000\d: Hello").Count);
+            Assert.Equal(4, Regex.Matches(Printed(), @" 1/1/Talneren -> \+4915100000\d: Hello").Count);
+            Assert.Contains(" 2/0/Talneren -> +49151000005: Hello", Printed());
         }
 
         [Fact]
         public void DeliveryReceipt_ReachesTheSentMessageWithTheSmscId()
         {
             var message = Message("+491510000001");
+            var unreceipted = Message("+491510000002");
+            unreceipted.RegisterDeliveryNotification = false;
+            var connection = Open();
 
-            Open().SendMessage(message);
+            connection.SendMessage(message);
+            connection.SendMessage(unreceipted);
 
-            WaitFor(() => _recorder.Delivered.Count == 1);
+            WaitFor(() => _recorder.Delivered.Count == 1 && _recorder.Sent.Count == 2);
             Assert.Same(message, _recorder.Delivered[0]);
             Assert.StartsWith(message.ProviderMessageId + " ", Printed());
+            // Nothing stays stored once its receipt came or when none was asked for.
+            var stored = (IEnumerable) typeof(SmppConnection).GetField("_sendedMessages", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(connection);
+            Assert.Empty(stored);
         }
 
         [Fact]
