@@ -24,7 +24,7 @@ namespace Talneren.Sender.Smpp
         National = 0x02,
         NetworkSpecific = 0x03,
         /// <summary>
-        /// Subsriber number
+        /// Subscriber number
         /// </summary>
         SubscriberNumber = 0x04,
         /// <summary>

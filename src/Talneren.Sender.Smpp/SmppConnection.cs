@@ -28,7 +28,7 @@ namespace Talneren.Sender.Smpp
         /// Each sent message is stored under two keys, its user reference and the receipted id, so
         /// a delivery receipt can find it by either; both are removed when it arrives.
         /// </summary>
-        private readonly ConcurrentDictionary<string, TextMessage> _sendedMessages=new ConcurrentDictionary<string, TextMessage>(2,64); 
+        private readonly ConcurrentDictionary<string, TextMessage> _sentMessages=new ConcurrentDictionary<string, TextMessage>(2,64); 
 
         private IConnectionStateChangeHandler _connectionStateChangeHandler;
         private IDeliveryHandler _deliveryHandler;
@@ -85,7 +85,7 @@ namespace Talneren.Sender.Smpp
         {
             try
             {
-                _smppClient.SendMessage(((TextMessage) message).SmppMesssage);
+                _smppClient.SendMessage(((TextMessage) message).SmppMessage);
             }
             catch (Exception ex)
             {
@@ -119,9 +119,9 @@ namespace Talneren.Sender.Smpp
                 while (State == ConnectionState.Connected && !_sendQueue.IsCompleted)
                 {
                     IMessage message;
-                    // A timeout of -1 waits without limit; it returns false once the queue is
+                    // An infinite timeout waits without limit; it returns false once the queue is
                     // completed and empty.
-                    if (_sendQueue.TryTake(out message,-1))
+                    if (_sendQueue.TryTake(out message,Timeout.Infinite))
                     {
                         if (!IsCanceled(message))
                         {
@@ -154,8 +154,8 @@ namespace Talneren.Sender.Smpp
             // not stored, as nothing would remove it.
             if (message.RegisterDeliveryNotification)
             {
-                _sendedMessages[message.UserMessageReference] = message.Message;
-                _sendedMessages[message.ReceiptedMessageId] = message.Message;
+                _sentMessages[message.UserMessageReference] = message.Message;
+                _sentMessages[message.ReceiptedMessageId] = message.Message;
             }
 
             _successSentHandler?.Handle(this, message.Message);
@@ -171,9 +171,9 @@ namespace Talneren.Sender.Smpp
 
                 // TryRemove means each message is reported as delivered at most once; a repeat
                 // receipt is ignored. The message's other key is removed with it.
-                if (_sendedMessages.TryRemove(e.ShortMessage.UserMessageReference, out message))
+                if (_sentMessages.TryRemove(e.ShortMessage.UserMessageReference, out message))
                 {
-                    _sendedMessages.TryRemove(message.SmppMesssage.ReceiptedMessageId, out _);
+                    _sentMessages.TryRemove(message.SmppMessage.ReceiptedMessageId, out _);
                     message.ProviderMessageId = e.ShortMessage.UserMessageReference;
                     _deliveryHandler?.Handle(this, message);
                 }
@@ -187,8 +187,8 @@ namespace Talneren.Sender.Smpp
                 if (!TryFindId(body, out id)) return;
 
                 TextMessage message;
-                if (!_sendedMessages.TryRemove(id, out message)) return;
-                _sendedMessages.TryRemove(message.SmppMesssage.UserMessageReference, out _);
+                if (!_sentMessages.TryRemove(id, out message)) return;
+                _sentMessages.TryRemove(message.SmppMessage.UserMessageReference, out _);
 
                 message.ProviderMessageId = id;
                 _deliveryHandler?.Handle(this, message);
@@ -225,16 +225,16 @@ namespace Talneren.Sender.Smpp
         {
             // Returns the first token that splits into exactly two parts on ':' with the key "id".
             // A value that itself contains ':' is not found.
-            var data = body.Split(' ');
-            foreach (var line in data)
+            var tokens = body.Split(' ');
+            foreach (var token in tokens)
             {
-                var line2 = line.Split(':');
+                var parts = token.Split(':');
 
-                if (line2.Length == 2)
+                if (parts.Length == 2)
                 {
-                    if (line2[0] == "id")
+                    if (parts[0] == "id")
                     {
-                        id = line2[1];
+                        id = parts[1];
                         return true;
                     }
                 }
@@ -348,9 +348,8 @@ namespace Talneren.Sender.Smpp
                 }
                 else
                 {
-                    byte x;
                     // Sending again on a session clears any earlier cancel of that session id.
-                    _canceledSessions.TryRemove(message.Session.CurrentSession, out x);
+                    _canceledSessions.TryRemove(message.Session.CurrentSession, out _);
                 }
                 _sendQueue.Add(message);
                 CreateConsumer(); 

@@ -16,14 +16,14 @@ namespace Talneren.Sender.Smpp
 
         public NumberingPlanIndicator Npi { get; set; } = NumberingPlanIndicator.Isdn;
 
-        internal TextMessageWrapper SmppMesssage;
+        internal TextMessageWrapper SmppMessage;
 
         protected TextMessage()
         {
 
             // Each message gets a new GUID as its user reference, which is later used to match
             // delivery receipts.
-            SmppMesssage = new TextMessageWrapper(this)
+            SmppMessage = new TextMessageWrapper(this)
             {
                 RegisterDeliveryNotification = true,
                 UserMessageReference = Guid.NewGuid().ToString()
@@ -34,7 +34,7 @@ namespace Talneren.Sender.Smpp
         {
             Ton = ton;
             Npi = npi;
-            SmppMesssage = new TextMessageWrapper(this)
+            SmppMessage = new TextMessageWrapper(this)
             {
                 RegisterDeliveryNotification = true,
                 UserMessageReference = Guid.NewGuid().ToString()
@@ -43,29 +43,29 @@ namespace Talneren.Sender.Smpp
 
         public string DestinationAddress
         {
-            get { return SmppMesssage.DestinationAddress; }
-            set { SmppMesssage.DestinationAddress = value; }
+            get { return SmppMessage.DestinationAddress; }
+            set { SmppMessage.DestinationAddress = value; }
         }
 
         public string SourceAddress
         {
-            get { return SmppMesssage.SourceAddress; }
-            set { SmppMesssage.SourceAddress = value; }
+            get { return SmppMessage.SourceAddress; }
+            set { SmppMessage.SourceAddress = value; }
         }
 
 
 
         public string Text
         {
-            get { return SmppMesssage.Text; }
-            set { SmppMesssage.Text = value; }
+            get { return SmppMessage.Text; }
+            set { SmppMessage.Text = value; }
         }
 
 
         public bool RegisterDeliveryNotification
         {
-            get { return SmppMesssage.RegisterDeliveryNotification; }
-            set { SmppMesssage.RegisterDeliveryNotification = value; }
+            get { return SmppMessage.RegisterDeliveryNotification; }
+            set { SmppMessage.RegisterDeliveryNotification = value; }
         }
         
         /// <summary>

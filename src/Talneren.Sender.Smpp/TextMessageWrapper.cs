@@ -8,13 +8,13 @@ namespace Talneren.Sender.Smpp
     /// Library message that keeps a reference back to the owning message, so send events can be
     /// mapped back to it.
     /// </summary>
-    internal class TextMessageWrapper : global::JamaaTech.Smpp.Net.Client.TextMessage
+    internal class TextMessageWrapper : JamaaTech.Smpp.Net.Client.TextMessage
     {
         public TextMessage Message { get; set; }
 
-        public TextMessageWrapper(TextMessage obj)
+        public TextMessageWrapper(TextMessage message)
         {
-            Message = obj;
+            Message = message;
         }
 
         /// <summary>
@@ -24,8 +24,8 @@ namespace Talneren.Sender.Smpp
         protected override SubmitSm CreateSubmitSm(SmppEncodingService smppEncodingService)
         {
             var result= base.CreateSubmitSm(smppEncodingService);
-            result.SourceAddress.Ton = (global::JamaaTech.Smpp.Net.Lib.TypeOfNumber) Message.Ton;
-            result.SourceAddress.Npi = (global::JamaaTech.Smpp.Net.Lib.NumberingPlanIndicator) Message.Npi;
+            result.SourceAddress.Ton = (JamaaTech.Smpp.Net.Lib.TypeOfNumber) Message.Ton;
+            result.SourceAddress.Npi = (JamaaTech.Smpp.Net.Lib.NumberingPlanIndicator) Message.Npi;
 
             return result;
         }

@@ -83,7 +83,7 @@ namespace Talneren.Tests
             Assert.Same(message, _recorder.Delivered[0]);
             Assert.StartsWith(message.ProviderMessageId + " ", Printed());
             // Nothing stays stored once its receipt came or when none was asked for.
-            var stored = (IEnumerable) typeof(SmppConnection).GetField("_sendedMessages", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(connection);
+            var stored = (IEnumerable) typeof(SmppConnection).GetField("_sentMessages", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(connection);
             Assert.Empty(stored);
         }
 
