@@ -41,13 +41,13 @@ namespace Talneren.SMSSender.Creatio
 
             // Handlers are stored on the shared instance, whichever object this is called on,
             // because the bus callbacks read them from there.
-            RabbitConnection _instance = RabbitConnection.GetInstance();
-            _instance._smppConnectionStatusEventHandler = smppConnectionStatusEventHandler;
-            _instance._smsStatusUpdatedEventHandler = smsStatusUpdatedEventHandler;
+            RabbitConnection sharedInstance = RabbitConnection.GetInstance();
+            sharedInstance._smppConnectionStatusEventHandler = smppConnectionStatusEventHandler;
+            sharedInstance._smsStatusUpdatedEventHandler = smsStatusUpdatedEventHandler;
 
             // All three buses share host, credentials, virtual host and exchange; only the queue
             // name differs between them.
-            var message_Sender_Bus = new EventBusRabbitMq(
+            var messageSenderBus = new EventBusRabbitMq(
                  new RabbitMqOptions
                  {
                      HostName = rabbitOptions.HostName,
@@ -93,9 +93,9 @@ namespace Talneren.SMSSender.Creatio
             smppConnectionStateUpdatedBus.Subscribe(smppConnectionStateUpdatedBusSubscriber);
             smsStatusUpdatedBus.Subscribe(smsStatusUpdatedSubscriber);
             // These keys are the names each bus is stored under in Buses.
-            _instance.Buses.AddEventBus("Sms", message_Sender_Bus);
-            _instance.Buses.AddEventBus("SmsStatusChanged", smsStatusUpdatedBus);
-            _instance.Buses.AddEventBus("ProviderStatusChanged", smppConnectionStateUpdatedBus);
+            sharedInstance.Buses.AddEventBus("Sms", messageSenderBus);
+            sharedInstance.Buses.AddEventBus("SmsStatusChanged", smsStatusUpdatedBus);
+            sharedInstance.Buses.AddEventBus("ProviderStatusChanged", smppConnectionStateUpdatedBus);
         }
         /// <summary>
         /// Events of any other type are ignored. The supplied handler must also implement
@@ -104,9 +104,9 @@ namespace Talneren.SMSSender.Creatio
         /// </summary>
         private void SmsStatusUpdatedEventHandler<T>(T e) where T : IntegrationEvent
         {
-            if (e is SmsStatusUpdatedEvent ee)
+            if (e is SmsStatusUpdatedEvent smsStatusUpdatedEvent)
             {
-                ((IIntegrationEventHandler<SmsStatusUpdatedEvent>)_smsStatusUpdatedEventHandler).Handle(ee);
+                ((IIntegrationEventHandler<SmsStatusUpdatedEvent>)_smsStatusUpdatedEventHandler).Handle(smsStatusUpdatedEvent);
             }
         }
         /// <summary>
@@ -115,9 +115,9 @@ namespace Talneren.SMSSender.Creatio
         /// </summary>
         private void SmppConnectionStatusEventHandler<T>(T e) where T : IntegrationEvent
         {
-            if (e is SmppConnectionStatusEvent ee)
+            if (e is SmppConnectionStatusEvent smppConnectionStatusEvent)
             {
-                ((IIntegrationEventHandler<SmppConnectionStatusEvent>)_smppConnectionStatusEventHandler).Handle(ee);
+                ((IIntegrationEventHandler<SmppConnectionStatusEvent>)_smppConnectionStatusEventHandler).Handle(smppConnectionStatusEvent);
             }
         }
 
